@@ -563,8 +563,8 @@ namespace AnvizT50SDKWrapper
 
         _informationFromCommand = AccessUtils.AccessUtils.GenerateGeneralLogTable();
 
-        command = "(ID,kqnewdata)".Replace("ID", _deviceID.ToString());
-        SendCommands(command, true);
+        _commandSent = "(ID,kqnewdata)".Replace("ID", _deviceID.ToString());
+        SendCommands(_commandSent, true);
 
         if (IsCommandTimeOut())
         {
@@ -594,8 +594,8 @@ namespace AnvizT50SDKWrapper
         string command = string.Empty;
         _informationFromCommand = AccessUtils.AccessUtils.GenerateGeneralLogTable();
         _dtAllMovs              = AccessUtils.AccessUtils.GenerateGeneralLogTable();
-        command = "(ID,kqnewdata)".Replace("ID", _deviceID.ToString());
-        SendCommands(command, true);
+        _commandSent = "(ID,kqnewdata)".Replace("ID", _deviceID.ToString());
+        SendCommands(_commandSent, true);
 
         if (IsCommandTimeOut())
         {
