@@ -339,7 +339,7 @@ namespace AnvizT50SDKWrapper
             return null;
         }
 
-        return _informationFromCommand;
+        return _informationFromCommand.Copy();
     }
 
     /// <summary>
@@ -608,26 +608,27 @@ namespace AnvizT50SDKWrapper
     /// <summary>
     /// Get device's firmware version.
     /// </summary>
-    /// <returns></returns>
-    public bool GetFirmwareVersion()
+    /// <returns>Firmware version</returns>
+    public string[] GetFirmwareVersion()
     {
         if (IsCommandInExecution())
         {
-            return false;
+            return null;
         }
 
         ResetCommandOperations();
         string command = string.Empty;
+        _commandInExecution = "software";
         command = "(ID,software)".Replace("ID", _deviceID.ToString());
         _needSendMoreCommands = false;
         SendCommands(command, true);
 
         if (IsCommandTimeOut())
         {
-            return false;
+            return null;
         }
 
-        return true;
+        return _informationFromCommand_STR.Split(';');
 
          
     }
@@ -635,27 +636,28 @@ namespace AnvizT50SDKWrapper
     /// <summary>
     /// Get the date and time of the device
     /// </summary>
-    /// <returns></returns>
-    public bool GetDeviceTime()
+    /// <returns>Date and time of the device, and the day of the week</returns>
+    public string[] GetDeviceTime()
     {
         if (IsCommandInExecution())
         {
-            return false;
+            return null;
         }
 
         ResetCommandOperations();
 
         string command = string.Empty;
+        _commandInExecution = "systime";
         command = "(ID,systime)".Replace("ID", _deviceID.ToString());
         _needSendMoreCommands = false;
         SendCommands(command, true);
 
         if (IsCommandTimeOut())
         {
-            return false;
+            return null;
         }
 
-        return true;
+        return _informationFromCommand_STR.Split(';');
     }
 
     /// <summary>
