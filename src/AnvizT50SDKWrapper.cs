@@ -1373,6 +1373,12 @@ namespace AnvizT50SDKWrapper
     /// <param name="command">Command to be sent</param>
     public void SendCommands(string command, bool needStartTimer)
     {
+        // The timeout timer starts before the command goes out: a reply that comes back at once
+        // stops it, instead of leaving it to run into a later command.
+        if (needStartTimer && (_connectThroughEthernet || _connectThroughRS232))
+        {
+            _commandTimeOut.Start();
+        }
         if (_connectThroughEthernet)
         {
             // Template commands use a plain send, because their replies come back through the byte
@@ -1389,7 +1395,6 @@ namespace AnvizT50SDKWrapper
                     // timer sets the wait event. Every public command runs this way, so it must
                     // not be called from the receive callback thread, or no reply could release
                     // it.
-                    _commandTimeOut.Start();
                     _waitEvent.WaitOne();
                 }
             }
@@ -1398,7 +1403,6 @@ namespace AnvizT50SDKWrapper
                 _deviceServer.Send(command);
                 if (needStartTimer)
                 {
-                    _commandTimeOut.Start();
                     _waitEvent.WaitOne();
                 }
             }
@@ -1409,7 +1413,6 @@ namespace AnvizT50SDKWrapper
             _comManager.WriteData(command);
             if (needStartTimer)
             {
-                _commandTimeOut.Start();
                 _waitEvent.WaitOne();
             }
         }
