@@ -51,7 +51,6 @@ namespace PC_COMPort
         {
             _serialPort = new SerialPort(portName, Int32.Parse(baudRate), (Parity)Int32.Parse(parity), Int32.Parse(dataBits), (StopBits)Int32.Parse(stopBits));
             _serialPort.DataReceived += new SerialDataReceivedEventHandler(_serialPort_DataReceived);
-            CurrentTransmissionType = TransmissionType.Text;
         }
 
         /// <summary>

@@ -41,6 +41,7 @@ namespace NetworkClient
         private Socket          _socket;
         private IPEndPoint      _remoteEndPoint;
         private Thread          _receiveThread;
+        private readonly object _receiveLock = new object();
         //What is received is unsolicited (true) or the answer to the last request (false)
         private volatile bool   _asynchonousMode;
         private volatile bool   _disconnecting;
@@ -146,7 +147,7 @@ namespace NetworkClient
 
         private void StartReceive()
         {
-            lock (this)
+            lock (_receiveLock)
             {
                 if (_receiveThread != null)
                     return;

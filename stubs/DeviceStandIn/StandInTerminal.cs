@@ -87,7 +87,7 @@ namespace DeviceStandIn
         /// <summary>
         /// The terminal's clock: the machine's, moved by setdate and settime
         /// </summary>
-        public DateTime Now
+        private DateTime Now
         {
             get { return DateTime.Now + _clockOffset; }
         }
