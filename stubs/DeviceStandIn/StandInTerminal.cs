@@ -246,7 +246,6 @@ namespace DeviceStandIn
         private string Answer(Client client, string[] fields)
         {
             string command = fields[1];
-            string values  = string.Join(",", fields, 2, fields.Length - 2);
             if (command != client.PagedCommand)
             {
                 client.PagedCommand = command;
@@ -333,7 +332,7 @@ namespace DeviceStandIn
                 default:
                     if (!_settings.ContainsKey(command))
                         return null;
-                    _settings[command] = values;
+                    _settings[command] = string.Join(",", fields, 2, fields.Length - 2);
                     break;
             }
             return "(cmd," + command + ",ok)";
