@@ -59,10 +59,10 @@ namespace AnvizT50SDKWrapper
     private bool                        _connectThroughEthernet;
     
     /// <summary>
-    /// This field is static, so every wrapper instance shares one wait event, and each constructor
-    /// replaces it.
+    /// Each wrapper instance has its own wait event, which blocks the caller of a command until
+    /// the reply or the timeout.
     /// </summary>
-    public static ManualResetEvent      _waitEvent;
+    public ManualResetEvent             _waitEvent;
 
     #endregion  
 
@@ -268,6 +268,7 @@ namespace AnvizT50SDKWrapper
                 _deviceServer.OnError -= new NetworkClient.NetworkClient.OnErrorDelegate(deviceServer_OnError);
                 _deviceServer.OnConnect -= new NetworkClient.NetworkClient.OnConnectDelegate(deviceServer_OnConnect);
                 _deviceServer.OnDisconnect -= new NetworkClient.NetworkClient.OnDisconnectDelegate(_deviceServer_OnDisconnect);
+                _deviceServer.OnDataReceivedByte -= new NetworkClient.NetworkClient.OnDataReceivedDelegate_Byte(_deviceServer_OnDataReceivedByte);
                 _connectThroughEthernet = false;
                 _connectThroughRS232 = false;
             }
@@ -1416,6 +1417,12 @@ namespace AnvizT50SDKWrapper
                 _waitEvent.WaitOne();
             }
         }
+        else if (needStartTimer)
+        {
+            // Not connected: nothing is sent, so the command fails at once and is no longer
+            // running.
+            StopExecutionWithError();
+        }
     }
 
     /// <summary>
@@ -1878,7 +1885,8 @@ namespace AnvizT50SDKWrapper
     /// <summary>
     /// Template bytes bypass the text parser: while a template command runs, string data is ignored
     /// and this handler alone completes or fails the command. The first chunk carries a 24-byte
-    /// reply header before the template data; later chunks are raw template bytes.
+    /// reply header before the template data, and may hold all of it; later chunks are raw
+    /// template bytes.
     /// </summary>
     void _deviceServer_OnDataReceivedByte(object Sender, byte[] message, int numberBytes, bool asynchonousMode)
     {
@@ -1899,6 +1907,11 @@ namespace AnvizT50SDKWrapper
                 if (_numberBytesReceived > 0)
                 {
                     Buffer.BlockCopy(message, _commandLength, _templateFinger, 0, _numberBytesReceived);
+                }
+                // A first chunk that already holds the whole template ends the command.
+                if (_numberBytesReceived == _templateFinger.Length)
+                {
+                    StopExecutionWithSuccess();
                 }
                 _templateFirstTime = false;
             }

@@ -3,6 +3,8 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -10,7 +12,7 @@ using AnvizT50SDKWrapper;
 using DeviceStandIn;
 using Xunit;
 
-// The wrapper's wait event is static and the terminal's port fixed: one test at a time
+// The terminal's port is fixed: one test at a time
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AnvizT50SDKWrapper.Tests
@@ -50,6 +52,7 @@ namespace AnvizT50SDKWrapper.Tests
             Assert.False(_wrapper.ConnectNetwork(_address));
             Assert.False(_wrapper.ConnectRS232("/dev/null"));
             Assert.True(_wrapper.DisconnectNetwork());
+            Assert.False(_wrapper.DeleteAllUsers());
             Assert.True(_wrapper.ConnectNetwork(_address));
             Assert.NotNull(_wrapper.GetSystemInfo());
         }
@@ -185,7 +188,7 @@ namespace AnvizT50SDKWrapper.Tests
         }
 
         [Fact]
-        public void TemplateFinger_RoundTripsAndFailsForUnknownUser()
+        public async Task TemplateFinger_RoundTripsAndFailsForUnknownUser()
         {
             byte[] template = new byte[256];
             for (int i = 0; i < template.Length; i++)
@@ -196,6 +199,30 @@ namespace AnvizT50SDKWrapper.Tests
             Assert.Equal(template, _wrapper.GetTemplateFinger(5, AnvizT50Wrapper.Figer.BackupFinger));
             Assert.False(_wrapper.SetTemplateFinger(6, AnvizT50Wrapper.Figer.NormalFinger, template));
             Assert.Null(_wrapper.GetTemplateFinger(6, AnvizT50Wrapper.Figer.NormalFinger));
+
+            // A terminal that sends the header and the whole template in one write
+            _wrapper.DisconnectNetwork();
+            _terminal.Stop();
+            TcpListener terminal = new TcpListener(IPAddress.Parse(_address), 5010);
+            terminal.Start();
+            try
+            {
+                Assert.True(_wrapper.ConnectNetwork(_address));
+                using (Socket device = terminal.AcceptSocket())
+                {
+                    Task<byte[]> reading = Task.Run(() => _wrapper.GetTemplateFinger(5, AnvizT50Wrapper.Figer.BackupFinger));
+                    device.Receive(new byte[64]);
+                    byte[] reply = new byte[24 + template.Length];
+                    Encoding.ASCII.GetBytes("(cmd,gettemplet,ok,0256)").CopyTo(reply, 0);
+                    template.CopyTo(reply, 24);
+                    device.Send(reply);
+                    Assert.Equal(template, await reading);
+                }
+            }
+            finally
+            {
+                terminal.Stop();
+            }
         }
 
         [Fact]
@@ -230,6 +257,8 @@ namespace AnvizT50SDKWrapper.Tests
             Thread.Sleep(500);
             Assert.Null(other.GetFirmwareVersion());
             Assert.Equal(DLL_Errors.GetStringFromLastError(DLL_Errors.LastError.Error_CommandAlreadyInExecution), error);
+            // Another wrapper's command meanwhile leaves the waiting caller waiting
+            Assert.NotNull(_wrapper.GetSystemInfo());
 
             Assert.Null(await running);
             Assert.Equal(DLL_Errors.GetStringFromLastError(DLL_Errors.LastError.Error_ExecutionTimeExceeded), error);
