@@ -212,9 +212,10 @@ namespace AnvizT50SDKWrapper.Tests
                 {
                     Task<byte[]> reading = Task.Run(() => _wrapper.GetTemplateFinger(5, AnvizT50Wrapper.Figer.BackupFinger));
                     device.Receive(new byte[64]);
-                    byte[] reply = new byte[24 + template.Length];
-                    Encoding.ASCII.GetBytes("(cmd,gettemplet,ok,0256)").CopyTo(reply, 0);
-                    template.CopyTo(reply, 24);
+                    byte[] header = Encoding.ASCII.GetBytes("(cmd,gettemplet,ok,0256)");
+                    byte[] reply  = new byte[header.Length + template.Length];
+                    header.CopyTo(reply, 0);
+                    template.CopyTo(reply, header.Length);
                     device.Send(reply);
                     Assert.Equal(template, await reading);
                 }
