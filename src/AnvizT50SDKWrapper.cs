@@ -246,7 +246,7 @@ namespace AnvizT50SDKWrapper
         _connectThroughEthernet = true;
         _connectThroughRS232 = false;
 
-        SartAsynchronousReceive();
+        StartAsynchronousReceive();
         return true;
     }
 
@@ -1428,9 +1428,9 @@ namespace AnvizT50SDKWrapper
     /// <summary>
     /// Start the asynchronous receive on the network connection
     /// </summary>
-    private void SartAsynchronousReceive()
+    private void StartAsynchronousReceive()
     {
-        _deviceServer.SartAsynchonousReceive();
+        _deviceServer.StartAsynchronousReceive();
     }
 
     /// <summary>
@@ -1496,7 +1496,7 @@ namespace AnvizT50SDKWrapper
                 OnError(this, _lastErrorString = DLL_Errors.GetStringFromLastError(DLL_Errors.LastError.Error_ExecutionTimeExceeded), null);
                 if (_connectThroughEthernet)
                 {
-                    SartAsynchronousReceive();
+                    StartAsynchronousReceive();
                 }
             }
             return true;
@@ -1777,7 +1777,7 @@ namespace AnvizT50SDKWrapper
         _needSendMoreCommands       = false;
         if (_connectThroughEthernet)
         {
-            SartAsynchronousReceive();
+            StartAsynchronousReceive();
         }
         _messageIsProcessed         = true;
 
@@ -1870,11 +1870,11 @@ namespace AnvizT50SDKWrapper
     /// An asynchronous reply clears all command state before parsing. Because the running command
     /// name is cleared, a reply that arrives this way is only handled if it is a live kqinfo event.
     /// </summary>
-    private void deviceServer_OnDataReceivedSTR(object Sender, string message, bool asynchonousMode)
+    private void deviceServer_OnDataReceivedSTR(object Sender, string message, bool asynchronousMode)
     {
         if (_commandInExecution != "gettemplet" && _commandInExecution != "sendtemplet")
         {
-            if (asynchonousMode)
+            if (asynchronousMode)
             {
                 ResetCommandOperations();
             }
@@ -1888,7 +1888,7 @@ namespace AnvizT50SDKWrapper
     /// reply header before the template data, and may hold all of it; later chunks are raw
     /// template bytes.
     /// </summary>
-    void _deviceServer_OnDataReceivedByte(object Sender, byte[] message, int numberBytes, bool asynchonousMode)
+    void _deviceServer_OnDataReceivedByte(object Sender, byte[] message, int numberBytes, bool asynchronousMode)
     {
         string temp;
         if (_commandInExecution == "gettemplet")

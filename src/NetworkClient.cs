@@ -14,8 +14,8 @@ namespace NetworkClient
     {
         #region Delegates
 
-        public delegate void OnDataReceivedDelegate_STR(object Sender, string message, bool asynchonousMode);
-        public delegate void OnDataReceivedDelegate_Byte(object Sender, byte[] message, int numberBytes, bool asynchonousMode);
+        public delegate void OnDataReceivedDelegate_STR(object Sender, string message, bool asynchronousMode);
+        public delegate void OnDataReceivedDelegate_Byte(object Sender, byte[] message, int numberBytes, bool asynchronousMode);
         public delegate void OnErrorDelegate(object Sender, Exception Exception);
         public delegate void OnConnectDelegate(object Sender);
         public delegate void OnDisconnectDelegate(object Sender, IPEndPoint EndPoint);
@@ -43,7 +43,7 @@ namespace NetworkClient
         private Thread          _receiveThread;
         private readonly object _receiveLock = new object();
         //What is received is unsolicited (true) or the answer to the last request (false)
-        private volatile bool   _asynchonousMode;
+        private volatile bool   _asynchronousMode;
         private volatile bool   _disconnecting;
 
         #endregion
@@ -59,7 +59,7 @@ namespace NetworkClient
         {
             _ip   = ip;
             _port = port;
-            _asynchonousMode = true;
+            _asynchronousMode = true;
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace NetworkClient
         /// <param name="data">Request to send</param>
         public void SendReceive(string data)
         {
-            _asynchonousMode = false;
+            _asynchronousMode = false;
             StartReceive();
             Send(data);
         }
@@ -114,9 +114,9 @@ namespace NetworkClient
         /// <summary>
         /// Make receiving run, and raise what is received from now on as unsolicited
         /// </summary>
-        public void SartAsynchonousReceive()
+        public void StartAsynchronousReceive()
         {
-            _asynchonousMode = true;
+            _asynchronousMode = true;
             StartReceive();
         }
 
@@ -174,16 +174,16 @@ namespace NetworkClient
                         }
                         return;
                     }
-                    bool   asynchonousMode = _asynchonousMode;
+                    bool   asynchronousMode = _asynchronousMode;
                     byte[] received        = new byte[count];
                     Buffer.BlockCopy(buffer, 0, received, 0, count);
                     if (OnDataReceivedSTR != null)
                     {
-                        OnDataReceivedSTR(this, Encoding.Default.GetString(received), asynchonousMode);
+                        OnDataReceivedSTR(this, Encoding.Default.GetString(received), asynchronousMode);
                     }
                     if (OnDataReceivedByte != null)
                     {
-                        OnDataReceivedByte(this, received, count, asynchonousMode);
+                        OnDataReceivedByte(this, received, count, asynchronousMode);
                     }
                 }
             }
