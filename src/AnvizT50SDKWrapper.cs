@@ -1457,9 +1457,8 @@ namespace AnvizT50SDKWrapper
     /// </summary>
     /// <param name="command">command to be checked</param>
     /// <returns>true if the command is not the command in execution</returns>
-    private bool IsTheRightCommand(string command)
+    private bool IsNotTheRightCommand(string command)
     {
-        // The name is inverted: true means the reply does not belong to the running command.
         if (_commandInExecution != command)
         {
             return true;
@@ -1472,7 +1471,7 @@ namespace AnvizT50SDKWrapper
     /// </summary>
     /// <param name="command">command to be checked</param>
     /// <returns>true if the command is not the command in execution</returns>
-    private bool IsTheRightCommand(string command, string command2)
+    private bool IsNotTheRightCommand(string command, string command2)
     {
         if (_commandInExecution != command && _commandInExecution != command2)
         {
@@ -1650,20 +1649,19 @@ namespace AnvizT50SDKWrapper
                     ParseReturnCommand(commandList);
                     break;
                 case "sysinfo":
-                    // The helper returns true when the reply does not match the running command,
-                    // so a reply that is not expected is ignored.
-                    if (IsTheRightCommand("sysinfo")) return;
+                    // A reply that is not for the running command is ignored.
+                    if (IsNotTheRightCommand("sysinfo")) return;
                     _informationFromCommand_STR = commandList[1] + ";" + commandList[2] + ";" + commandList[3] + ";" + commandList[4];
                     StopExecutionWithSuccess();
                     break;
                 case "software":
                     //Get Firmware Version
-                    if (IsTheRightCommand("software")) return;
+                    if (IsNotTheRightCommand("software")) return;
                     _informationFromCommand_STR = commandList[1];
                     StopExecutionWithSuccess();
                     break;
                 case "systime":
-                    if (IsTheRightCommand("systime")) return;
+                    if (IsNotTheRightCommand("systime")) return;
                     {
                         //Get device Time
                         string dateStr;
@@ -1675,14 +1673,14 @@ namespace AnvizT50SDKWrapper
                     }
                     break;
                 case "dbdata":
-                    if (IsTheRightCommand("dbdata")) return;
+                    if (IsNotTheRightCommand("dbdata")) return;
                     //Get TA data
                     _informationFromCommand_STR = commandList[1] + ";" + commandList[2] + ";" + commandList[3] + ";" + commandList[4];
                     StopExecutionWithSuccess();
                     break;
                 case "ygdata":
                     //Get All users from desvice
-                    if (IsTheRightCommand("ygdata")) break;
+                    if (IsNotTheRightCommand("ygdata")) break;
                     DataRow myRow   = _informationFromCommand.NewRow();
                     myRow["StaffID"]    = commandList[1];
                     myRow["name"]       = commandList[2];
@@ -1692,7 +1690,7 @@ namespace AnvizT50SDKWrapper
                     _informationFromCommand.Rows.Add(myRow);
                     break;
                 case "kqdata":
-                    if (IsTheRightCommand("kqdata", "kqnewdata")) return;
+                    if (IsNotTheRightCommand("kqdata", "kqnewdata")) return;
                     // Columns follow GenerateGeneralLogTable: the first field, 0, the fourth field
                     // as an integer, 0, then the date and time built from the second and third
                     // fields.
