@@ -16,7 +16,7 @@ namespace AnvizT50SDKWrapper
     public class AnvizT50Wrapper
     {
 
-    #region Constant String Declaration
+    #region Constant Declaration
 
     private const int    _commandLength  = 24;
     private const int    _templateLength = 256;
@@ -66,7 +66,7 @@ namespace AnvizT50SDKWrapper
 
     #endregion  
 
-    #region RS232_Variable_and_Lock_Declaration
+    #region RS232 Variable Declaration
 
     private bool                 _connectThroughRS232;
     private COMPortManager       _comManager; 
@@ -123,7 +123,7 @@ namespace AnvizT50SDKWrapper
 
     #endregion
 
-    #region DataBase Contants Declaration
+    #region DataBase Constants Declaration
 
     public enum AccessTypes : int
     {
@@ -1387,7 +1387,7 @@ namespace AnvizT50SDKWrapper
             if (_commandInExecution != "gettemplet" && _commandInExecution != "sendtemplet")
             {
                 // Short pause before each text command on the network path; the paging resend in
-                // BuiltMessage also waits 100 ms before sending.
+                // BuildMessage also waits 100 ms before sending.
                 Thread.Sleep(100);
                 _deviceServer.SendReceive(command);
                 if (needStartTimer)
@@ -1540,7 +1540,7 @@ namespace AnvizT50SDKWrapper
     /// Modify the interval to time out
     /// </summary>
     /// <param name="newInterval">new time out to execution</param>
-    private void RedifineIntervalForTimer(int newInterval)
+    private void RedefineIntervalForTimer(int newInterval)
     {
         _timeOutInterval = newInterval;
         _commandTimeOut.Interval = _timeOutInterval;
@@ -1550,7 +1550,7 @@ namespace AnvizT50SDKWrapper
     /// Construct the message
     /// </summary>
     /// <param name="msg">bytes received</param>
-    private void BuiltMessage(string msg)
+    private void BuildMessage(string msg)
     {
         //Proteção
         if (_messageIsProcessed)
@@ -1609,7 +1609,7 @@ namespace AnvizT50SDKWrapper
             if (c == '(')
             {
                 command += c;
-                // Each opening parenthesis is also added back to _messageBuffer. BuiltMessage
+                // Each opening parenthesis is also added back to _messageBuffer. BuildMessage
                 // clears that buffer after ParseMessage returns, so the appended characters do not
                 // persist.
                 _messageBuffer += c;
@@ -1769,7 +1769,7 @@ namespace AnvizT50SDKWrapper
     private void StopExecutionWithSuccess()
     {
         // The end-of-command flag is set before the wait event, so ParseMessage stops consuming
-        // the rest of this reply and BuiltMessage ignores further data until the next reset.
+        // the rest of this reply and BuildMessage ignores further data until the next reset.
         _executionEndedTimeOut      = false;
         _commandTimeOut.Stop();
         _needSendMoreCommands       = false;
@@ -1818,7 +1818,7 @@ namespace AnvizT50SDKWrapper
 
     #endregion
 
-    #region Every Event Method Goes Here!!!
+    #region Event Methods
 
     /// <summary>
     /// Runs on a timer pool thread. It sets the timeout flag and releases the blocked caller, and
@@ -1839,7 +1839,7 @@ namespace AnvizT50SDKWrapper
 
     private void _comManager_OnDataReceived(object sender, string dataFromCom)
     {
-        BuiltMessage(dataFromCom);
+        BuildMessage(dataFromCom);
     }
 
     #endregion
@@ -1876,7 +1876,7 @@ namespace AnvizT50SDKWrapper
             {
                 ResetCommandOperations();
             }
-            BuiltMessage(message);
+            BuildMessage(message);
         }
     }
 
@@ -1960,7 +1960,7 @@ namespace AnvizT50SDKWrapper
 
 #endregion
 
-    #region Hepler
+    #region Helper
 
     /// <summary>
     /// "01" is true and "00" is false; any other value, including null, also returns true.
