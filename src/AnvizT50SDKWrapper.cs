@@ -519,7 +519,6 @@ namespace AnvizT50SDKWrapper
 
         ResetCommandOperations();
 
-        string   command = string.Empty;
         ResetCommandOperations();
 
         _commandInExecution     = "kqdata";
@@ -553,7 +552,6 @@ namespace AnvizT50SDKWrapper
             return false;
         }
 
-        string command = string.Empty;
 
         // Deleting records uses the same kqnewdata download as GetNewRecords, and the rows that
         // come back are discarded.
@@ -592,7 +590,6 @@ namespace AnvizT50SDKWrapper
         _endCommand           = "(cmd,kqdataend,ok)";
         _needSendMoreCommands = true;
 
-        string command = string.Empty;
         _informationFromCommand = AccessUtils.AccessUtils.GenerateGeneralLogTable();
         _dtAllMovs              = AccessUtils.AccessUtils.GenerateGeneralLogTable();
         _commandSent = "(ID,kqnewdata)".Replace("ID", _deviceID.ToString());
@@ -871,7 +868,6 @@ namespace AnvizT50SDKWrapper
 
     public string[]  GetOpenDoorTime()
     {
-        string command = string.Empty;
         if (IsCommandInExecution())
         {
             return null;
@@ -958,7 +954,6 @@ namespace AnvizT50SDKWrapper
 
     public string[] GetTAData()
     {
-        string command = string.Empty;
 
         if (IsCommandInExecution())
         {
@@ -1016,7 +1011,6 @@ namespace AnvizT50SDKWrapper
 
     public string[]  GetFixWiegand()
     {
-        string command = string.Empty;
         if (IsCommandInExecution())
         {
             return null;
@@ -1072,7 +1066,6 @@ namespace AnvizT50SDKWrapper
 
     public string[] GetLockDelay()
     {
-        string command = string.Empty;
         if (IsCommandInExecution())
         {
             return null;
@@ -1801,8 +1794,6 @@ namespace AnvizT50SDKWrapper
     /// </summary>
     private DateTime GetDateTimeFromCommand(string date, string time)
     {
-        DateTime dateTime;
-
         int year = Convert.ToInt32(date.Substring(0, 2));
         year += 2000;
         int month = Convert.ToInt32(date.Substring(2, 2));
@@ -1812,8 +1803,7 @@ namespace AnvizT50SDKWrapper
         int minute = Convert.ToInt32(time.Substring(2, 2));
         int seconds = Convert.ToInt32(time.Substring(4, 2));
 
-        dateTime = new DateTime(year, month, day, hour, minute, seconds);
-        return dateTime;
+        return new DateTime(year, month, day, hour, minute, seconds);
     }
 
     #endregion
