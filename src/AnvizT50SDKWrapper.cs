@@ -348,7 +348,7 @@ namespace AnvizT50SDKWrapper
     /// </summary>
     public bool AddModifyUserInfo(string userID, string name, string password, AccessTypes allowAccess, WiegandTypes wiegandType)
     {
-        int    currentCarrairPosition = 0;
+        int    currentCaretPosition = 0;
         string command                = String.Empty;
         string commandReplaced        = String.Empty;
         
@@ -408,17 +408,17 @@ namespace AnvizT50SDKWrapper
         _commandInExecution     = "ygadd";
         _needSendMoreCommands   = false;
         commandReplaced         = "(ID,ygadd,a,b,c,d,e)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition  = commandReplaced.IndexOf("ygadd") + "ygadd".Length;
+        currentCaretPosition  = commandReplaced.IndexOf("ygadd") + "ygadd".Length;
         // Placeholders are replaced only after the command name, since a letter such as "a" in the
         // name or the device ID would otherwise be replaced too.
-        command                 = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        command                 = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command                 = command.Replace("a", userID);
         command                 = command.Replace("c", password);
         command                 = command.Replace("d", ((int)allowAccess).ToString());
         command                 = command.Replace("e", ((int)wiegandType).ToString());
         // The name is inserted last so that letters inside it are not taken as later placeholders.
         command                 = command.Replace("b", safeName);
-        commandReplaced         = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced         = commandReplaced.Substring(0, currentCaretPosition) + command;
         
         SendCommands(commandReplaced, true);
         if (IsCommandTimeOut())
@@ -436,7 +436,7 @@ namespace AnvizT50SDKWrapper
     /// <returns>If OK, return true</returns>
     public bool DeleteUser(string userID)
     {
-        int    currentCarrairPosition = 0;
+        int    currentCaretPosition = 0;
         string command                = String.Empty;
         string commandReplaced        = String.Empty;
 
@@ -464,10 +464,10 @@ namespace AnvizT50SDKWrapper
         _needSendMoreCommands   = false;
         _commandInExecution     = "ygdel";
         commandReplaced         = "(ID,ygdel,a)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition  = commandReplaced.IndexOf("ygdel") + "ygdel".Length;
-        command                 = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition  = commandReplaced.IndexOf("ygdel") + "ygdel".Length;
+        command                 = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command                 = command.Replace("a", userID);
-        commandReplaced         = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced         = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
         if (IsCommandTimeOut())
@@ -668,7 +668,7 @@ namespace AnvizT50SDKWrapper
     /// <returns>If OK, returns true</returns>
     public bool  ConfigureParameterOnDevice(VerificationMode verifMode, WiegandTypes anvizWiegand, RealTimeOperation realTime, string langCode)
     {
-        int currentCarrairPosition = 0;
+        int currentCaretPosition = 0;
         string command = String.Empty;
         string commandReplaced = String.Empty;
 
@@ -688,10 +688,10 @@ namespace AnvizT50SDKWrapper
         sendConfigure = "0" + ((int)verifMode).ToString() + "0" + ((int)anvizWiegand).ToString() + ((int)realTime).ToString() + langCode;
        
         commandReplaced = "(ID,anviz,n)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("anviz") + "anviz".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("anviz") + "anviz".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("n", sendConfigure);
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         _needSendMoreCommands = false;
         SendCommands(commandReplaced, true);
@@ -743,7 +743,7 @@ namespace AnvizT50SDKWrapper
     /// <returns>if OK, returns true</returns>
     public bool SetAccessPeriodOfTime(string startP1, string endP1, string startP2, string endP2, string startP3, string endP3)
     {
-        int    currentCarrairPosition = 0;
+        int    currentCaretPosition = 0;
         string command                = String.Empty;
 
         if (IsCommandInExecution())
@@ -757,15 +757,15 @@ namespace AnvizT50SDKWrapper
         _needSendMoreCommands = false;
         string commandReplaced = string.Empty;
         commandReplaced = "(ID,setscope,a,b,c,d,e,f)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("setscope") + "setscope".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setscope") + "setscope".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", startP1);
         command = command.Replace("b", endP1);
         command = command.Replace("c", startP2);
         command = command.Replace("d", endP2);
         command = command.Replace("e", startP3);
         command = command.Replace("f", endP3);
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -802,7 +802,7 @@ namespace AnvizT50SDKWrapper
 
     public bool SetDeviceDate(int year, int month, int day)
     {
-        int    currentCarrairPosition = 0;
+        int    currentCaretPosition = 0;
         string command                = String.Empty;
 
         if (IsCommandInExecution())
@@ -816,12 +816,12 @@ namespace AnvizT50SDKWrapper
         _needSendMoreCommands       = false;
         string commandReplaced      = string.Empty;
         commandReplaced             = "(ID,setdate,a,b,c)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition      = commandReplaced.IndexOf("setdate") + "setdate".Length;
-        command                     = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition      = commandReplaced.IndexOf("setdate") + "setdate".Length;
+        command                     = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command                     = command.Replace("a", year.ToString());
         command                     = command.Replace("b", month.ToString());
         command                     = command.Replace("c", day.ToString());
-        commandReplaced             = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced             = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -835,7 +835,7 @@ namespace AnvizT50SDKWrapper
 
     public bool SetDeviceTime(int hour, int minute, int second)
     {
-        int    currentCarrairPosition = 0;
+        int    currentCaretPosition = 0;
         string command                = String.Empty;
 
         if (IsCommandInExecution())
@@ -849,12 +849,12 @@ namespace AnvizT50SDKWrapper
         _needSendMoreCommands       = false;
         string commandReplaced      = string.Empty;
         commandReplaced             = "(ID,settime,a,b,c)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition      = commandReplaced.IndexOf("settime") + "settime".Length;
-        command                     = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition      = commandReplaced.IndexOf("settime") + "settime".Length;
+        command                     = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command                     = command.Replace("a", hour.ToString());
         command                     = command.Replace("b", minute.ToString());
         command                     = command.Replace("c", second.ToString());
-        commandReplaced             = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced             = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -892,7 +892,7 @@ namespace AnvizT50SDKWrapper
 
     public bool SetAdminPass(int password)
     {
-        int    currentCarrairPosition = 0;
+        int    currentCaretPosition = 0;
         string command                = String.Empty;
 
         if (IsCommandInExecution())
@@ -906,10 +906,10 @@ namespace AnvizT50SDKWrapper
         _commandInExecution   = "setpassword";
         _needSendMoreCommands = false;
         commandReplaced       = "(ID,setpassword,a)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("setpassword") + "setpassword".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setpassword") + "setpassword".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", password.ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -923,7 +923,7 @@ namespace AnvizT50SDKWrapper
 
     public bool SetSleepClock(int time)
     {
-        int currentCarrairPosition = 0;
+        int currentCaretPosition = 0;
         string command = String.Empty;
 
         if (IsCommandInExecution())
@@ -937,10 +937,10 @@ namespace AnvizT50SDKWrapper
         _commandInExecution   = "setsleepclock";
         _needSendMoreCommands = false;
         commandReplaced = "(ID,setsleepclock,a)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("setsleepclock") + "setsleepclock".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setsleepclock") + "setsleepclock".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", time.ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -980,7 +980,7 @@ namespace AnvizT50SDKWrapper
 
     public bool SetFixWiegand(int fix)
     {
-        int     currentCarrairPosition = 0;
+        int     currentCaretPosition = 0;
         string  command                = String.Empty;
 
         if (IsCommandInExecution())
@@ -994,10 +994,10 @@ namespace AnvizT50SDKWrapper
         _commandInExecution   = "setwghead";
         _needSendMoreCommands = false;
         commandReplaced       = "(ID,setwghead,a)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("setwghead") + "setwghead".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setwghead") + "setwghead".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", fix.ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -1034,7 +1034,7 @@ namespace AnvizT50SDKWrapper
 
     public bool SetOpenDoorTime(int delay)
     {
-        int    currentCarrairPosition = 0;
+        int    currentCaretPosition = 0;
         string command                = String.Empty;
 
         if (IsCommandInExecution())
@@ -1048,10 +1048,10 @@ namespace AnvizT50SDKWrapper
         _commandInExecution   = "setlockdelay";
         _needSendMoreCommands = false;
         commandReplaced       = "(ID,setlockdelay,n)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("setlockdelay") + "setlockdelay".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setlockdelay") + "setlockdelay".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("n", delay.ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -1089,7 +1089,7 @@ namespace AnvizT50SDKWrapper
 
     public bool SetFingerPrintPrecision(int delay)
     {
-        int currentCarrairPosition = 0;
+        int currentCaretPosition = 0;
         string command = String.Empty;
 
         if (IsCommandInExecution())
@@ -1103,10 +1103,10 @@ namespace AnvizT50SDKWrapper
         _commandInExecution   = "setomjd";
         _needSendMoreCommands = false;
         commandReplaced = "(ID,setomjd,a)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("setomjd") + "setomjd".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setomjd") + "setomjd".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", delay.ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -1120,7 +1120,7 @@ namespace AnvizT50SDKWrapper
     
     public bool SetLAN_IP(int addres1, int addres2, int addres3, int addres4)
     {
-        int currentCarrairPosition = 0;
+        int currentCaretPosition = 0;
         string command = String.Empty;
 
         if (IsCommandInExecution())
@@ -1134,13 +1134,13 @@ namespace AnvizT50SDKWrapper
         _commandInExecution   = "setlanip";
         _needSendMoreCommands = false;
         commandReplaced       = "(ID,setlanip,a,b,c,d)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("setlanip") + "setlanip".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setlanip") + "setlanip".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", addres1.ToString());
         command = command.Replace("b", addres2.ToString());
         command = command.Replace("c", addres3.ToString());
         command = command.Replace("d", addres4.ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -1154,7 +1154,7 @@ namespace AnvizT50SDKWrapper
 
     public bool SetMAC(int addres1, int addres2, int addres3, int addres4, int addres5, int addres6)
     {
-        int currentCarrairPosition = 0;
+        int currentCaretPosition = 0;
         string command = String.Empty;
 
         if (IsCommandInExecution())
@@ -1168,15 +1168,15 @@ namespace AnvizT50SDKWrapper
         _commandInExecution   = "setlanmac";
         _needSendMoreCommands = false;
         commandReplaced       = "(ID,setlanmac,a,b,c,d,e,f)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("setlanmac") + "setlanmac".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setlanmac") + "setlanmac".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", addres1.ToString());
         command = command.Replace("b", addres2.ToString());
         command = command.Replace("c", addres3.ToString());
         command = command.Replace("d", addres4.ToString());
         command = command.Replace("e", addres5.ToString());
         command = command.Replace("f", addres6.ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -1188,7 +1188,7 @@ namespace AnvizT50SDKWrapper
 
     public bool SetGateway(int addres1, int addres2, int addres3, int addres4)
     {
-        int currentCarrairPosition = 0;
+        int currentCaretPosition = 0;
         string command = String.Empty;
 
         if (IsCommandInExecution())
@@ -1202,13 +1202,13 @@ namespace AnvizT50SDKWrapper
         _commandInExecution   = "setlangw";
         _needSendMoreCommands = false;
         commandReplaced       = "(ID,setlangw,a,b,c,d)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("setlangw") + "setlangw".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setlangw") + "setlangw".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", addres1.ToString());
         command = command.Replace("b", addres2.ToString());
         command = command.Replace("c", addres3.ToString());
         command = command.Replace("d", addres4.ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -1222,7 +1222,7 @@ namespace AnvizT50SDKWrapper
 
     public bool SetLAN_MASK(int addres1, int addres2, int addres3, int addres4)
     {
-        int currentCarrairPosition = 0;
+        int currentCaretPosition = 0;
         string command = String.Empty;
 
         if (IsCommandInExecution())
@@ -1236,13 +1236,13 @@ namespace AnvizT50SDKWrapper
         _commandInExecution   = "setlanmask";
         _needSendMoreCommands = false;
         commandReplaced       = "(ID,setlanmask,a,b,c,d)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("setlanmask") + "setlanmask".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setlanmask") + "setlanmask".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", addres1.ToString());
         command = command.Replace("b", addres2.ToString());
         command = command.Replace("c", addres3.ToString());
         command = command.Replace("d", addres4.ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -1256,7 +1256,7 @@ namespace AnvizT50SDKWrapper
 
     public bool SetRemoteIPServer(int addres1, int addres2, int addres3, int addres4)
     {
-        int currentCarrairPosition = 0;
+        int currentCaretPosition = 0;
         string command = String.Empty;
 
         if (IsCommandInExecution())
@@ -1270,13 +1270,13 @@ namespace AnvizT50SDKWrapper
         _commandInExecution   = "setlansv";
         _needSendMoreCommands = false;
         commandReplaced       = "(ID,setlansv,a,b,c,d)".Replace("ID", _deviceID.ToString());
-        currentCarrairPosition = commandReplaced.IndexOf("setlansv") + "setlansv".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setlansv") + "setlansv".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", addres1.ToString());
         command = command.Replace("b", addres2.ToString());
         command = command.Replace("c", addres3.ToString());
         command = command.Replace("d", addres4.ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -1291,7 +1291,7 @@ namespace AnvizT50SDKWrapper
     public byte[] GetTemplateFinger(int enrollNumber, Figer figer)
     {
 
-        int currentCarrairPosition = 0;
+        int currentCaretPosition = 0;
         string command = String.Empty;
 
         if (IsCommandInExecution())
@@ -1308,11 +1308,11 @@ namespace AnvizT50SDKWrapper
         // The split point is found by searching for "setlansv", which is not in this command
         // string. IndexOf returns -1, so the position is 7 and the placeholders are replaced in
         // the text after the first seven characters.
-        currentCarrairPosition = commandReplaced.IndexOf("setlansv") + "setlansv".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setlansv") + "setlansv".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", enrollNumber.ToString());
         command = command.Replace("b", Convert.ToInt16(figer).ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
@@ -1326,7 +1326,7 @@ namespace AnvizT50SDKWrapper
     public bool SetTemplateFinger(int enrollNumber, Figer figer, byte[] template)
     {
 
-        int currentCarrairPosition = 0;
+        int currentCaretPosition = 0;
         string command = String.Empty;
 
         if (IsCommandInExecution())
@@ -1345,11 +1345,11 @@ namespace AnvizT50SDKWrapper
         commandReplaced        = "(ID,sendtemplet,a,b)".Replace("ID", _deviceID.ToString());
         // The same split calculation as in GetTemplateFinger; it searches for "setlansv" in a
         // string that does not contain it.
-        currentCarrairPosition = commandReplaced.IndexOf("setlansv") + "setlansv".Length;
-        command = commandReplaced.Substring(currentCarrairPosition, commandReplaced.Length - currentCarrairPosition);
+        currentCaretPosition = commandReplaced.IndexOf("setlansv") + "setlansv".Length;
+        command = commandReplaced.Substring(currentCaretPosition, commandReplaced.Length - currentCaretPosition);
         command = command.Replace("a", enrollNumber.ToString());
         command = command.Replace("b", Convert.ToInt16(figer).ToString());
-        commandReplaced = commandReplaced.Substring(0, currentCarrairPosition) + command;
+        commandReplaced = commandReplaced.Substring(0, currentCaretPosition) + command;
 
         SendCommands(commandReplaced, true);
 
